@@ -420,7 +420,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             {
                 var addrTemp = Hd.currProduct?.Acquirer_AnalogChannel?.AcquingParameters.LS_Addr_FirstSegment ?? 0;
                 Hd.currProduct?.AcqBd?.WriteToAllFpga(LSCtrl_SegmentBeginAddr_L, addrTemp & 0xFFFF);
-                Hd.currProduct?.AcqBd?.WriteToAllFpga(LSCtrl_SegmentBeginAddr_L, (addrTemp >> 16) & 0xFFFF);
+                Hd.currProduct?.AcqBd?.WriteToAllFpga(LSCtrl_SegmentBeginAddr_H, (addrTemp >> 16) & 0xFFFF);
 
                 addrTemp = Hd.currProduct?.Acquirer_AnalogChannel?.AcquingParameters.LS_Addr_PreTrig ?? 0;
                 Hd.currProduct?.AcqBd?.WriteToAllFpga(LSCtrl_TrigAddrTableStartAddr_L, addrTemp & 0xFFFFu);
