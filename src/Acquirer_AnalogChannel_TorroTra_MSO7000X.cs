@@ -236,12 +236,12 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             [AnaChnlTimebaseIndex.Ts_5s] = new TorroTraExtractNumInterpolation(200000, 1, 1, 25000, 25000),
             [AnaChnlTimebaseIndex.Ts_12_5s] = new TorroTraExtractNumInterpolation(500000, 1, 1, 25000, 25000),
             [AnaChnlTimebaseIndex.Ts_25s] = new TorroTraExtractNumInterpolation(1000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_50s] = new TorroTraExtractNumInterpolation(20000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_125s] = new TorroTraExtractNumInterpolation(50000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_250s] = new TorroTraExtractNumInterpolation(100000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_500s] = new TorroTraExtractNumInterpolation(200000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_1250s] = new TorroTraExtractNumInterpolation(500000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_2500s] = new TorroTraExtractNumInterpolation(1000000000, 1, 1, 25000, 25000)
+            [AnaChnlTimebaseIndex.Ts_50s] = new TorroTraExtractNumInterpolation(2000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_125s] = new TorroTraExtractNumInterpolation(5000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_250s] = new TorroTraExtractNumInterpolation(10000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_500s] = new TorroTraExtractNumInterpolation(20000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_1250s] = new TorroTraExtractNumInterpolation(50000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_2500s] = new TorroTraExtractNumInterpolation(100000000, 1, 1, 25000, 25000)
         };
 
         /// <summary>
@@ -279,14 +279,14 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             [AnaChnlTimebaseIndex.Ts_1250ms] = new TorroTraExtractNumInterpolation(100000, 1, 1, 25000, 25000),
             [AnaChnlTimebaseIndex.Ts_2500ms] = new TorroTraExtractNumInterpolation(200000, 1, 1, 25000, 25000),
             [AnaChnlTimebaseIndex.Ts_5s] = new TorroTraExtractNumInterpolation(400000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_12_5s] = new TorroTraExtractNumInterpolation(10000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_25s] = new TorroTraExtractNumInterpolation(20000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_50s] = new TorroTraExtractNumInterpolation(40000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_125s] = new TorroTraExtractNumInterpolation(100000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_250s] = new TorroTraExtractNumInterpolation(200000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_500s] = new TorroTraExtractNumInterpolation(80000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_1250s] = new TorroTraExtractNumInterpolation(200000000, 1, 1, 25000, 25000),
-            [AnaChnlTimebaseIndex.Ts_2500s] = new TorroTraExtractNumInterpolation(400000000, 1, 1, 25000, 25000)
+            [AnaChnlTimebaseIndex.Ts_12_5s] = new TorroTraExtractNumInterpolation(1000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_25s] = new TorroTraExtractNumInterpolation(2000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_50s] = new TorroTraExtractNumInterpolation(4000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_125s] = new TorroTraExtractNumInterpolation(10000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_250s] = new TorroTraExtractNumInterpolation(20000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_500s] = new TorroTraExtractNumInterpolation(40000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_1250s] = new TorroTraExtractNumInterpolation(100000000, 1, 1, 25000, 25000),
+            [AnaChnlTimebaseIndex.Ts_2500s] = new TorroTraExtractNumInterpolation(200000000, 1, 1, 25000, 25000)
         };
 
         /// <summary>

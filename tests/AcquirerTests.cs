@@ -166,10 +166,27 @@ namespace Dso.Tests
             Assert.Equal(20_000_000.0, parameters.PerDataByfs_AtStorage);
         }
 
+        [Fact]
+        public void FromTs25usEveryAdcModeStoresAtTheSamePeriod()
+        {
+            // Non-interleaved, two-channel and four-channel interleave.
+            var modes = new[] { new[] { 0, 1, 2, 3 }, new[] { 0, 1 }, new[] { 2 } };
+            for (var timebase = AnaChnlTimebaseIndex.Ts_25us; timebase <= AnaChnlTimebaseIndex.Ts_2500s; timebase++)
+            {
+                var periods = modes.Select(active =>
+                {
+                    var acquirer = Join(active, timebase).Acquirer_AnalogChannel;
+                    acquirer.CreateAcquireAttribute();
+                    return acquirer.AcquingParameters.PerDataByfs_AtStorage;
+                }).Distinct();
+                Assert.True(periods.Count() == 1, $"{timebase}: {string.Join(", ", periods)}");
+            }
+        }
+
         [Theory]
         [InlineData(AnaChnlTimebaseIndex.Ts_5ns, AnaChnlAcqMode.Peak, 1u, 0x140Au, 3200u, 1u, 0u, 1u, true)]
         [InlineData(AnaChnlTimebaseIndex.Ts_12_5ns, AnaChnlAcqMode.Average, 1u, 0x0A0Au, 8000u, 1u, 0u, 3u, true)]
-        [InlineData(AnaChnlTimebaseIndex.Ts_2500s, AnaChnlAcqMode.Normal, 0u, 1u, 16000u, 0xCA00u, 0x3B9Au, 0u, false)]
+        [InlineData(AnaChnlTimebaseIndex.Ts_2500s, AnaChnlAcqMode.Normal, 0u, 1u, 16000u, 0xE100u, 0x05F5u, 0u, false)]
         public void ExtractionAndProcessingRegistersFollowTheTimebaseAndMode(AnaChnlTimebaseIndex timebase, AnaChnlAcqMode acqMode, uint interpolating, uint ratio, uint fifoThreshold, uint decimationL16, uint decimationM16, uint decimationMode, bool afcAndPfc)
         {
             var product = Join(new[] { 0, 1, 2, 3 }, timebase, acqMode);
