@@ -533,9 +533,9 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
                 AcquingParameters.PerDataByfs_Readback = AcquingParameters.PerDataByfs_AtStorage;
 
                 // This is integer arithmetic, so the quotient truncates and can reach 0 for small
-                // scales.
+                // scales; the next line raises 0 to 1.
                 AcquingParameters.Dpx_HardwareExtractNum = (ulong)(TmbScaleExpanded * VIS_XDIVS_NUM * (long)AcquingParameters.InterpolationNum / ((int)AcquingParameters.HardwareExtractNum * (int)MaxPerDataByps) / 1000);
-                AcquingParameters.Dpx_HardwareExtractNum = AcquingParameters.Dpx_HardwareExtractNum == 0 ? 0 : AcquingParameters.Dpx_HardwareExtractNum;
+                AcquingParameters.Dpx_HardwareExtractNum = AcquingParameters.Dpx_HardwareExtractNum == 0 ? 1 : AcquingParameters.Dpx_HardwareExtractNum;
                 // This is the DPX point period in femtoseconds: hardware extract × sample period
                 // in ps × DPX extract × 1000.
                 AcquingParameters.Dpx_PerDataByfs_AtStorage = AcquingParameters.HardwareExtractNum * MaxPerDataByps * AcquingParameters.Dpx_HardwareExtractNum * 1000;

@@ -159,6 +159,8 @@ namespace Dso.Tests
             Assert.Equal(25000u, parameters.SoftwareFifoLength);
             Assert.Equal(20_000_000.0, parameters.PerDataByfs_AtStorage);
             Assert.Equal(0b0101, parameters.CurrChBWModeAndActiveState);
+            Assert.Equal(1ul, parameters.Dpx_HardwareExtractNum);
+            Assert.Equal(20_000_000.0, parameters.Dpx_PerDataByfs_AtStorage);
 
             Hd.CurrHdMessage.Timebase.TmbScaleIndex = (int)AnaChnlTimebaseIndex.Ts_2_5ns;
             acquirer.CreateAcquireAttribute();
