@@ -120,11 +120,17 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             // is then written from adcControlBytes, so that list must hold at least nine rows.
             currFi.Delete();
             var sw = currFi.CreateText();
-            for (var i = 0; i < title.Length; i++)
+            try
             {
-                sw.WriteLine($"{title[i]},{string.Join(',', adcControlBytes[i].Select(x => x.ToString()))}");
+                for (var i = 0; i < title.Length; i++)
+                {
+                    sw.WriteLine($"{title[i]},{string.Join(',', adcControlBytes[i].Select(x => x.ToString("X")))}");
+                }
             }
-            sw.Close();
+            finally
+            {
+                sw.Close();
+            }
             sw.Dispose();
             sw = null;
         }
