@@ -56,7 +56,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             AcqedDataPool.AnalogChData.DMAData = new byte[analogWaveDMAByteCount];
             LongStorage = longStorage;
             LongStorage.AcqAttribute.HookParseChannelDataFromDMA(AnalogChannelDataSplit_LS);
-            LongStorage.AcqAttribute?.HookGetLongStorageHardwareExtractNum(GetExtramNumLS);
+            LongStorage.AcqAttribute?.HookGetLongStorageHardwareExtractNum(GetExtractNumLS);
 
             // Long storage uses 400 ps per sample, 16 dots per DDR address and 4 bytes per channel
             // dot, whatever the ADC mode.
@@ -72,7 +72,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
         /// This uses the table for the current _ADCMod. A timebase missing from that table, such as
         /// Ts_2_5ns, makes the dictionary indexer throw KeyNotFoundException.
         /// </summary>
-        private uint GetExtramNumLS(AnaChnlTimebaseIndex timebaseIndex)
+        private uint GetExtractNumLS(AnaChnlTimebaseIndex timebaseIndex)
         {
             var ES = NormalStorageExtractNumInterpolationNumTable[timebaseIndex].ExtractNum;
             return ES;
@@ -146,13 +146,13 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             InitDAC();
         }
 
-        internal static void SendTo8Q2500(int adcIndex, uint Address_7bit, uint Commmand_16bit)
+        internal static void SendTo8Q2500(int adcIndex, uint Address_7bit, uint Command_16bit)
         {
             Hd.currProduct.AcqBd.WriteToAllFpga(Adc_CS, 0);
             // This is a 24-bit SPI frame with bit 23 set, the 7-bit address in bits 22–16 and the
             // 16-bit command in bits 15–0. For example, address 0x02 with command 0x3400 gives
             // 0x823400, sent as L8 = 0x00 and H16 = 0x8234.
-            var SendData = (uint)(0x800000 | (Address_7bit << 16) | Commmand_16bit);
+            var SendData = (uint)(0x800000 | (Address_7bit << 16) | Command_16bit);
             Hd.currProduct.AcqBd.WriteToAllFpga(Adc_DataCmdL8, SendData & 0xFF);
             Hd.currProduct.AcqBd.WriteToAllFpga(Adc_DataCmdH16, (SendData >> 8) & 0xFFFF);
             // CS stays at 1 until the 24-bit wait finishes, then drops back to 0 as it was before
