@@ -56,7 +56,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             AcqedDataPool.AnalogChData.DMAData = new byte[analogWaveDMAByteCount];
             LongStorage = longStorage;
             LongStorage.AcqAttribute.HookParseChannelDataFromDMA(AnalogChannelDataSplit_LS);
-            LongStorage.AcqAttribute?.HookGetLongStorageHardwareExtractNum(GetExtractNumLS);
+            LongStorage.AcqAttribute.HookGetLongStorageHardwareExtractNum(GetExtractNumLS);
 
             // Long storage uses 400 ps per sample, 16 dots per DDR address and 4 bytes per channel
             // dot, whatever the ADC mode.
@@ -74,9 +74,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
         /// </summary>
         private uint GetExtractNumLS(AnaChnlTimebaseIndex timebaseIndex)
         {
-            var ES = NormalStorageExtractNumInterpolationNumTable[timebaseIndex].ExtractNum;
-            return ES;
-           
+            return NormalStorageExtractNumInterpolationNumTable[timebaseIndex].ExtractNum;
         }
 
         #region ADCData
@@ -131,8 +129,6 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             {
                 sw.Close();
             }
-            sw.Dispose();
-            sw = null;
         }
 
         #endregion ADCData
@@ -152,7 +148,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             // This is a 24-bit SPI frame with bit 23 set, the 7-bit address in bits 22–16 and the
             // 16-bit command in bits 15–0. For example, address 0x02 with command 0x3400 gives
             // 0x823400, sent as L8 = 0x00 and H16 = 0x8234.
-            var SendData = (uint)(0x800000 | (Address_7bit << 16) | Command_16bit);
+            var SendData = 0x800000 | (Address_7bit << 16) | Command_16bit;
             Hd.currProduct.AcqBd.WriteToAllFpga(Adc_DataCmdL8, SendData & 0xFF);
             Hd.currProduct.AcqBd.WriteToAllFpga(Adc_DataCmdH16, (SendData >> 8) & 0xFFFF);
             // CS stays at 1 until the 24-bit wait finishes, then drops back to 0 as it was before
@@ -526,10 +522,9 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
                 return;
             if (AcquingParameters.bIsLongStorageMode == false)
             {
-                var tIndex = TmbScaleIndex;
-                AcquingParameters.InterpolationNum = NormalStorageExtractNumInterpolationNumTable[tIndex].InterpolationNum;
-                AcquingParameters.HardwareExtractNum = NormalStorageExtractNumInterpolationNumTable[tIndex].ExtractNum;
-                AcquingParameters.SoftwareFifoLength = NormalStorageExtractNumInterpolationNumTable[tIndex].SoftwareFifoLen;
+                AcquingParameters.InterpolationNum = NormalStorageExtractNumInterpolationNumTable[TmbScaleIndex].InterpolationNum;
+                AcquingParameters.HardwareExtractNum = NormalStorageExtractNumInterpolationNumTable[TmbScaleIndex].ExtractNum;
+                AcquingParameters.SoftwareFifoLength = NormalStorageExtractNumInterpolationNumTable[TmbScaleIndex].SoftwareFifoLen;
 
                 // This is femtoseconds per stored sample, so non-interleaved Ts_1ms gives 400 ×
                 // 1000 × 50 / 1 = 20,000,000 fs.
@@ -540,7 +535,7 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
 
                 // This is integer arithmetic, so the quotient truncates and can reach 0 for small
                 // scales; the next line raises 0 to 1.
-                AcquingParameters.Dpx_HardwareExtractNum = (ulong)(TmbScaleExpanded * VIS_XDIVS_NUM * (long)AcquingParameters.InterpolationNum / ((int)AcquingParameters.HardwareExtractNum * (int)MaxPerDataByps) / 1000);
+                AcquingParameters.Dpx_HardwareExtractNum = (ulong)(TmbScaleExpanded * VIS_XDIVS_NUM * AcquingParameters.InterpolationNum / ((int)AcquingParameters.HardwareExtractNum * (int)MaxPerDataByps) / 1000);
                 AcquingParameters.Dpx_HardwareExtractNum = AcquingParameters.Dpx_HardwareExtractNum == 0 ? 1 : AcquingParameters.Dpx_HardwareExtractNum;
                 // This is the DPX point period in femtoseconds: hardware extract × sample period
                 // in ps × DPX extract × 1000.
