@@ -798,7 +798,6 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
                 result |= (ushort)(((byte)ADC1 & 0x3) << 8);
                 result |= (ushort)((Sync & 0xF) << 4);
                 result |= (ushort)(((byte)SyncType & 0x1) << 3);
-                result |= (ushort)(((byte)SyncType & 0x1) << 3);
                 result |= (ushort)(((byte)SyncEdge & 0x1) << 2);
                 result |= (ushort)((PG1 ? 1 : 0) << 1);
                 result |= (ushort)((RST ? 1 : 0) << 0);
