@@ -633,8 +633,8 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             var index = -1;
             if (adcMod == ADCMod.FourChannelsInterleaved)
             {
-                // The single active channel's ChannelId value is used directly as the row number.
-                index = (int)activedChannel[0] - 0;
+                // The single active channel's index, its ChannelId less MinAChId, is the row number.
+                index = (int)activedChannel[0] - ChannelIdExt.MinAChId;
             }
             if (adcMod == ADCMod.TwoChannelsInterleaved)
             {
