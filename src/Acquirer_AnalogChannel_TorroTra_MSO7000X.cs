@@ -172,10 +172,6 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
                 // ascending order, which the ordered lookup in allowinterweaveCh needs.
                 activedChannel = Enumerable.Range(0, ChannelIdExt.AnaChnlNum).Where(x => Hd.CurrHdMessage.Analog[x].Active).Select(x => (ChannelId)(x + ChannelIdExt.MinAChId)).ToList();
             }
-            else
-            {
-
-            }
 
             ControlADC(activedChannel, out ADCMod _);
         }
@@ -577,10 +573,6 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
                 {
                     activedChannel = Enumerable.Range(0, ChannelIdExt.AnaChnlNum).Where(x => Hd.CurrHdMessage.Analog[x].Active).Select(x => (ChannelId)(x + ChannelIdExt.MinAChId)).ToList();
                 }
-                else
-                {
-
-                }
 
                 SetADCCalData(activedChannel, _ADCMod);
             }
@@ -592,10 +584,6 @@ namespace Telmevia.Teltevex.Dso.Hardware.Driver
             if (Hd.CurrHdMessage != null && Hd.CurrHdMessage.Analog != null && Hd.CurrHdMessage.Analog.Length == ChannelIdExt.AnaChnlNum)
             {
                activedChannel = Enumerable.Range(0, ChannelIdExt.AnaChnlNum).Where(x => Hd.CurrHdMessage.Analog[x].Active).Select(x=>(ChannelId)(x + ChannelIdExt.MinAChId)).ToList();
-            }
-            else
-            {
-
             }
 
             // ControlADC must run first because it sets _ADCMod. _ADCMod picks the correction row
